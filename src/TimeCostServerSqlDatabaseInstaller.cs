@@ -90,7 +90,14 @@ namespace TimeCostServer
                     // reads Unicode character data.
                     bcpCmd.Arguments = string.Format("\"{0}..{1}\" in \"{2}\" -S (local)\\{3} -T -E -w", DatabaseName, tableName, bcpFile, InstanceName);
                     bcpCmd.WindowStyle = ProcessWindowStyle.Hidden;
-                    Process.Start(bcpCmd);
+                    // Each import is waited for, so master data is in before detail data and before
+                    // the base step; a failed import stops the install.
+                    using (Process bcp = Process.Start(bcpCmd))
+                    {
+                        bcp.WaitForExit();
+                        if (bcp.ExitCode != 0)
+                            throw new Exception(string.Format("bcp failed to load {0}: exit code {1}", bcpFile, bcp.ExitCode));
+                    }
                 }
             }
 

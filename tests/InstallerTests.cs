@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Threading;
 using TimeCostServer;
 using Xunit;
 
@@ -77,14 +76,11 @@ public class InstallerTests : IDisposable
         return rows;
     }
 
-    // bcp runs detached: waits, bounded, until the table holds as many rows as the file.
+    // Install returns only once bcp has loaded every file.
     void AssertLoaded(string file, string table)
     {
         string[] expected = File.ReadAllText(Path.Combine(dir, file), Encoding.Unicode).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-        List<string> rows = Rows(installer.ConnectionString, "SELECT * FROM " + table);
-        for (DateTime end = DateTime.Now.AddSeconds(30); rows.Count < expected.Length && DateTime.Now < end; Thread.Sleep(200))
-            rows = Rows(installer.ConnectionString, "SELECT * FROM " + table);
-        Assert.Equal(expected, rows);
+        Assert.Equal(expected, Rows(installer.ConnectionString, "SELECT * FROM " + table));
     }
 
     [Fact]
@@ -97,6 +93,22 @@ public class InstallerTests : IDisposable
         Assert.True(File.Exists(Path.Combine(database, "TimeCost_log_000.ldf")));
         AssertLoaded(Path.Combine("DefDataMaster", "Customer.bcp"), "Customer");
         AssertLoaded(Path.Combine("DefDataDetail", "Project.bcp"), "Project");
+    }
+
+    [Fact]
+    public void InstallFailsWhenABcpImportFails()
+    {
+        // Customer's rows once more, from the detail folder: their keys are taken.
+        string again = Path.Combine(dir, "DefDataDetail", "Customer.bcp");
+        File.Copy(Path.Combine(dir, "DefDataMaster", "Customer.bcp"), again);
+        try
+        {
+            Assert.ThrowsAny<Exception>(() => Install());
+        }
+        finally
+        {
+            File.Delete(again);
+        }
     }
 
     [Fact]
