@@ -45,7 +45,7 @@ namespace TimeCostServer
                     // DBCreate.sql is a format template: {0} database name, {1} data file path,
                     // {2} log file path; literal braces in the script must be doubled.
                     script = string.Format(script, DatabaseName, testDataFile, testLogFile);
-                    return new MSSQLScriptSource(new MemoryStream(Encoding.ASCII.GetBytes(script)));
+                    return new MSSQLScriptSource(new MemoryStream(Encoding.UTF8.GetBytes(script)));
                 }
             }
             throw new Exception("No free data file name or log file name");
