@@ -325,26 +325,28 @@ namespace TimeCostServer
             {
                 // "MSSQL$" plus the instance name is the Windows service name of a named SQL
                 // Server instance.
-                ServiceController ctrl = new ServiceController("MSSQL$" + InstanceName);
-                if (ctrl.Status != ServiceControllerStatus.Running)
+                using (ServiceController ctrl = new ServiceController("MSSQL$" + InstanceName))
                 {
-                    ctrl.Start();
-                    DateTime start = DateTime.Now;
-                    // Polls every 2 seconds for up to ServiceWaitTime seconds (300 by default,
-                    // about 150 checks).
-                    while ((DateTime.Now - start).TotalSeconds <= ServiceWaitTime)
-                    {
-                        System.Threading.Thread.Sleep(2000);
-                        ctrl.Refresh();
-                        if (ctrl.Status == ServiceControllerStatus.Running)
-                            break;
-                    }
-
-                    // The status is checked once more after the loop, so a start that completes
-                    // during the last sleep still counts.
-                    ctrl.Refresh();
                     if (ctrl.Status != ServiceControllerStatus.Running)
-                        throw new Exception("MSSQL Server takes too long to start");
+                    {
+                        ctrl.Start();
+                        DateTime start = DateTime.Now;
+                        // Polls every 2 seconds for up to ServiceWaitTime seconds (300 by default,
+                        // about 150 checks).
+                        while ((DateTime.Now - start).TotalSeconds <= ServiceWaitTime)
+                        {
+                            System.Threading.Thread.Sleep(2000);
+                            ctrl.Refresh();
+                            if (ctrl.Status == ServiceControllerStatus.Running)
+                                break;
+                        }
+
+                        // The status is checked once more after the loop, so a start that completes
+                        // during the last sleep still counts.
+                        ctrl.Refresh();
+                        if (ctrl.Status != ServiceControllerStatus.Running)
+                            throw new Exception("MSSQL Server takes too long to start");
+                    }
                 }
             }
             catch (Exception ex)

@@ -1,6 +1,7 @@
 // Stand-in for the Windows service manager's ServiceController, which Mono on Linux does not implement.
 // It knows the SQL Server services MSSQL$<instance> only: such a service runs while the SQL Server
 // stand-in answers the SQL Browser for <instance>, and Start() starts that stand-in from this folder.
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -15,7 +16,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : Component
     {
         private readonly string instance;
 
