@@ -72,12 +72,12 @@ namespace TimeCostServer
         protected override void InstallDefaultData()
         {
             // Master data folders are loaded before detail data folders.
-            string[] namespaces = new string[] {
+            string[] dataFolders = new string[] {
                 "DefDataMaster", "DefDataDetail"
                 };
-            for (int i = 0; i < namespaces.Length; i++)
+            for (int i = 0; i < dataFolders.Length; i++)
             {
-                string dir = Path.Combine(Path.GetDirectoryName(typeof(TimeCostServerSqlDatabaseInstaller).Assembly.Location), namespaces[i]);
+                string dir = Path.Combine(Path.GetDirectoryName(typeof(TimeCostServerSqlDatabaseInstaller).Assembly.Location), dataFolders[i]);
                 // Each folder must exist beside the assembly, or GetFiles throws.
                 string[] bcpFiles = Directory.GetFiles(dir, "*.bcp");
                 foreach (string bcpFile in bcpFiles)
